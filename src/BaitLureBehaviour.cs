@@ -239,7 +239,7 @@ namespace CreatureBait
             if (_lastSeenTotal >= 0 && totalSpawns > _lastSeenTotal)
             {
                 BaitMessageType type = settings.AttractedNotificationLocationValue;
-                if (type != BaitMessageType.Off)
+                if (type != BaitMessageType.None)
                 {
                     long delta = totalSpawns - _lastSeenTotal;
                     string creature = CreatureName();

@@ -25,7 +25,7 @@ namespace CreatureBait
 
         public static void ShowLocal(Vector3 pos, string text, BaitMessageType type)
         {
-            if (type == BaitMessageType.Off || string.IsNullOrEmpty(text)) return;
+            if (type == BaitMessageType.None || string.IsNullOrEmpty(text)) return;
             if (Localization.instance != null)
                 text = Localization.instance.Localize(text);
 

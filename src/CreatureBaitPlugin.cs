@@ -1,11 +1,9 @@
 using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
-using BepInEx.Bootstrap;
 using HarmonyLib;
 using Jotunn.Managers;
 using Jotunn.Entities;
-using Jotunn.Utils;
 
 namespace CreatureBait;
 
