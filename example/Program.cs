@@ -14,14 +14,22 @@ namespace Example
     /// <summary>
     /// Starts the stand-in game with the plug-in and takes the player's actions from standard input,
     /// one a line: drop, wait, interact, kill, set, list, quit.
-    /// Usage: Example [game folder]
+    /// Usage: Example [game folder] [--server port | --connect host:port] [--vanilla]
+    /// (--vanilla: the same game without the plug-in).
     /// </summary>
     public static class Program
     {
         public static int Main(string[] args)
         {
-            string folder = args.FirstOrDefault(a => !a.StartsWith("--")) ?? "game";
-            GameWorld.Start(folder, withPlugin: true, isServer: true);
+            int server = Array.IndexOf(args, "--server"), connect = Array.IndexOf(args, "--connect");
+            string folder = args.Where((a, i) => !a.StartsWith("--") && (server < 0 || i != server + 1) && (connect < 0 || i != connect + 1)).FirstOrDefault() ?? "game";
+            GameWorld.Start(folder, withPlugin: !args.Contains("--vanilla"), isServer: connect < 0);
+            if (server >= 0) ZNet.instance.StartServer(int.Parse(args[server + 1]));
+            if (connect >= 0)
+            {
+                string[] hostPort = args[connect + 1].Split(':');
+                ZNet.instance.Connect(hostPort[0], int.Parse(hostPort[1]));
+            }
 
             var lines = new BlockingCollection<string>();
             new Thread(() =>

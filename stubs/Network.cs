@@ -3,6 +3,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Text;
 using UnityEngine;
@@ -75,6 +77,69 @@ public interface ISocket
     string GetHostName();
 
     void Close();
+}
+
+/// <summary>A TCP connection; each package goes as its length, then its bytes. Never blocks on receive.</summary>
+public class ZSocket : ISocket
+{
+    private readonly TcpClient _client;
+    private readonly List<byte> _received = new List<byte>();
+    private bool _closed;
+
+    public ZSocket(TcpClient client)
+    {
+        _client = client;
+        _client.NoDelay = true;
+    }
+
+    public bool IsConnected() => !_closed;
+
+    public void Send(ZPackage pkg)
+    {
+        if (_closed) return;
+        byte[] data = pkg.GetArray();
+        try
+        {
+            _client.GetStream().Write(BitConverter.GetBytes(data.Length));
+            _client.GetStream().Write(data);
+        }
+        catch (Exception ex) when (ex is IOException || ex is SocketException || ex is InvalidOperationException)
+        {
+            _closed = true;
+        }
+    }
+
+    public ZPackage Recv()
+    {
+        try
+        {
+            while (!_closed && _client.Available > 0)
+            {
+                byte[] buffer = new byte[_client.Available];
+                _received.AddRange(buffer.AsSpan(0, _client.GetStream().Read(buffer)).ToArray());
+            }
+            // Readable with nothing to read: the other side closed the connection.
+            if (!_closed && _client.Client.Poll(0, SelectMode.SelectRead) && _client.Available == 0) _closed = true;
+        }
+        catch (Exception ex) when (ex is IOException || ex is SocketException || ex is ObjectDisposedException || ex is InvalidOperationException)
+        {
+            _closed = true;
+        }
+        if (_received.Count < 4) return null;
+        int length = BitConverter.ToInt32(_received.GetRange(0, 4).ToArray());
+        if (_received.Count < 4 + length) return null;
+        ZPackage pkg = new ZPackage(_received.GetRange(4, length).ToArray());
+        _received.RemoveRange(0, 4 + length);
+        return pkg;
+    }
+
+    public string GetHostName() => ((IPEndPoint)_client.Client.RemoteEndPoint).Address.ToString();
+
+    public void Close()
+    {
+        _closed = true;
+        _client.Close();
+    }
 }
 
 /// <summary>Remote calls over one socket: a call is its name's hash and its arguments in a package.</summary>
@@ -169,9 +234,51 @@ public class ZNet : MonoBehaviour
         ErrorDisconnected,
     }
 
+    private TcpListener _listener;
+
     private void Awake()
     {
         instance = this;
+    }
+
+    /// <summary>Accepts clients on that port of the loopback address.</summary>
+    public void StartServer(int port)
+    {
+        _listener = new TcpListener(IPAddress.Loopback, port);
+        _listener.Start();
+        Console.WriteLine($"[ZNet] Server listening on {_listener.LocalEndpoint}");
+    }
+
+    /// <summary>Connects to a server and introduces this client with its PeerInfo.</summary>
+    public void Connect(string host, int port)
+    {
+        TcpClient client = new TcpClient();
+        try
+        {
+            client.Connect(host, port);
+        }
+        catch (SocketException ex)
+        {
+            Console.WriteLine($"[ZNet] Could not connect to {host}:{port}: {ex.Message}");
+            return;
+        }
+        ZNetPeer peer = new ZNetPeer(new ZSocket(client));
+        OnNewConnection(peer);
+        peer.m_rpc.Invoke("PeerInfo", PeerInfo());
+    }
+
+    /// <summary>New connections, then what each peer sent, in the world loop; a lost server shuts the client down.</summary>
+    private void Update()
+    {
+        while (_listener != null && _listener.Pending()) OnNewConnection(new ZNetPeer(new ZSocket(_listener.AcceptTcpClient())));
+        foreach (ZNetPeer peer in m_peers.ToArray())
+        {
+            peer.m_rpc.Update();
+            if (peer.m_socket.IsConnected() || !m_peers.Contains(peer)) continue;
+            Console.WriteLine(IsServer() ? $"[ZNet] Client {peer.m_playerName} disconnected" : "[ZNet] Connection to the server lost");
+            if (IsServer()) Disconnect(peer);
+            else Shutdown();
+        }
     }
 
     public bool IsServer() => m_isServer;
@@ -208,13 +315,13 @@ public class ZNet : MonoBehaviour
     private void RPC_Error(ZRpc rpc, int error)
     {
         Console.WriteLine($"[ZNet] Connection failed: {(ConnectionStatus)error}");
-        Disconnect(m_peers.Find(p => p.m_rpc == rpc));
+        Shutdown();
     }
 
     internal ZPackage PeerInfo()
     {
         ZPackage pkg = new ZPackage();
-        pkg.Write(IsServer() ? "server" : "client");
+        pkg.Write((IsServer() ? "server " : "player ") + Environment.ProcessId);
         return pkg;
     }
 
@@ -230,5 +337,7 @@ public class ZNet : MonoBehaviour
     public void Shutdown()
     {
         foreach (ZNetPeer peer in m_peers.ToArray()) Disconnect(peer);
+        _listener?.Stop();
+        _listener = null;
     }
 }

@@ -191,7 +191,7 @@ namespace UnityEngine
         {
             for (Type t = from.GetType(); t != null && t != typeof(Component) && t != typeof(Object); t = t.BaseType)
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.DeclaredOnly))
-                    if (!f.IsNotSerialized && !f.IsInitOnly) f.SetValue(to, CopyValue(f.GetValue(from), map));
+                    if (!f.IsDefined(typeof(NonSerializedAttribute)) && !f.IsInitOnly) f.SetValue(to, CopyValue(f.GetValue(from), map));
         }
 
         private static object CopyValue(object v, Dictionary<object, object> map)
@@ -212,7 +212,7 @@ namespace UnityEngine
                 foreach (object e in list) c.Add(CopyValue(e, map));
                 return c;
             }
-            if ((t.Attributes & TypeAttributes.Serializable) == 0) return v;
+            if (!t.IsDefined(typeof(SerializableAttribute), false)) return v;
             object copy = Activator.CreateInstance(t, true);
             CopyFields(v, copy, map);
             return copy;
