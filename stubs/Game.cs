@@ -93,7 +93,6 @@ public class Floating : MonoBehaviour
 [Serializable]
 public class EffectList
 {
-    public GameObject[] m_effectPrefabs = new GameObject[0];
 }
 
 public class ObjectDB : MonoBehaviour
@@ -280,8 +279,6 @@ public struct Vector2s
     public short y;
 
     public Vector2s(int x, int y) { this.x = (short)x; this.y = (short)y; }
-
-    public override string ToString() => $"({x}, {y})";
 }
 
 public class ZoneSystem : MonoBehaviour
@@ -349,7 +346,7 @@ public class ZNetView : MonoBehaviour
 
     private void Awake()
     {
-        m_zdo = ZDOMan.instance?.CreateNewZDO(transform.position);
+        m_zdo = ZDOMan.instance?.CreateNewZDO();
     }
 
     public bool IsValid() => m_zdo != null && m_zdo.m_valid;
@@ -370,7 +367,6 @@ public class ZDO
     private readonly Dictionary<string, long> _longs = new Dictionary<string, long>();
     private long _owner;
     internal bool m_valid = true;
-    public Vector3 m_position;
 
     public long GetLong(string name, long defaultValue = 0L) => _longs.TryGetValue(name, out long v) ? v : defaultValue;
 
@@ -388,7 +384,6 @@ public class ZDOMan
     public static ZDOMan instance { get; private set; }
 
     public readonly long m_sessionID;
-    private readonly List<ZDO> _objects = new List<ZDO>();
 
     public ZDOMan(long sessionID)
     {
@@ -397,19 +392,14 @@ public class ZDOMan
     }
 
     /// <summary>A new ZDO, owned by this machine.</summary>
-    public ZDO CreateNewZDO(Vector3 position)
+    public ZDO CreateNewZDO()
     {
-        ZDO zdo = new ZDO { m_position = position };
+        ZDO zdo = new ZDO();
         zdo.SetOwner(m_sessionID);
-        _objects.Add(zdo);
         return zdo;
     }
 
-    public void DestroyZDO(ZDO zdo)
-    {
-        zdo.m_valid = false;
-        _objects.Remove(zdo);
-    }
+    public void DestroyZDO(ZDO zdo) => zdo.m_valid = false;
 }
 
 public class MessageHud : MonoBehaviour
@@ -440,13 +430,6 @@ public class DamageText : MonoBehaviour
     public enum TextType
     {
         Normal,
-        Resistant,
-        Weak,
-        Immune,
-        Heal,
-        TooHard,
-        Blocked,
-        Bonus,
     }
 
     private void Awake()

@@ -11,9 +11,9 @@ using UnityEngine;
 
 public class ZPackage
 {
-    private MemoryStream _stream = new MemoryStream();
-    private BinaryWriter _writer;
-    private BinaryReader _reader;
+    private readonly MemoryStream _stream = new MemoryStream();
+    private readonly BinaryWriter _writer;
+    private readonly BinaryReader _reader;
 
     public ZPackage()
     {
@@ -28,8 +28,6 @@ public class ZPackage
     }
 
     public void Write(int data) => _writer.Write(data);
-
-    public void Write(long data) => _writer.Write(data);
 
     public void Write(bool data) => _writer.Write(data);
 
@@ -46,8 +44,6 @@ public class ZPackage
     public void Write(ZPackage pkg) => Write(pkg.GetArray());
 
     public int ReadInt() => _reader.ReadInt32();
-
-    public long ReadLong() => _reader.ReadInt64();
 
     public bool ReadBool() => _reader.ReadBoolean();
 
@@ -153,10 +149,6 @@ public class ZRpc
         _socket = socket;
     }
 
-    public ISocket GetSocket() => _socket;
-
-    public void Register(string name, Action<ZRpc> f) => _functions[name.GetStableHashCode()] = (rpc, pkg) => f(rpc);
-
     public void Register<T>(string name, Action<ZRpc, T> f) => _functions[name.GetStableHashCode()] = (rpc, pkg) => f(rpc, (T)Read(pkg, typeof(T)));
 
     public void Invoke(string name, params object[] parameters)
@@ -180,7 +172,6 @@ public class ZRpc
         switch (p)
         {
             case int i: pkg.Write(i); break;
-            case long l: pkg.Write(l); break;
             case bool b: pkg.Write(b); break;
             case float f: pkg.Write(f); break;
             case string s: pkg.Write(s); break;
@@ -193,7 +184,6 @@ public class ZRpc
     private static object Read(ZPackage pkg, Type type)
     {
         if (type == typeof(int)) return pkg.ReadInt();
-        if (type == typeof(long)) return pkg.ReadLong();
         if (type == typeof(bool)) return pkg.ReadBool();
         if (type == typeof(float)) return pkg.ReadSingle();
         if (type == typeof(string)) return pkg.ReadString();

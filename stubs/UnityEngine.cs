@@ -81,8 +81,6 @@ namespace UnityEngine
             return null;
         }
 
-        public T[] GetComponents<T>() where T : class => m_components.FindAll(c => c is T).ConvertAll(c => c as T).ToArray();
-
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
         /// <summary>Awake runs at once for an object in the world, never for a prefab.</summary>

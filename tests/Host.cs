@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using CreatureBait;
@@ -44,17 +43,11 @@ namespace CreatureBait.Tests
         }
 
         /// <summary>A fresh start of the example on that game folder, fed the commands on standard input.</summary>
-        public static string Child(string folder, params string[] args)
+        public static string Child(string folder, params string[] commands)
         {
-            var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
-            start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Example.dll"));
-            start.ArgumentList.Add(folder);
-            using Process p = Process.Start(start);
-            foreach (string c in args) p.StandardInput.WriteLine(c);
-            p.StandardInput.Close();
-            string output = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
-            Assert.True(p.WaitForExit(60000), output);
-            return output;
+            using var peer = new Peer(folder);
+            foreach (string c in commands) peer.Send(c);
+            return peer.WaitFor("Bye.");
         }
 
         /// <summary>Back to the default settings, with nothing dropped or attracted in the world.</summary>

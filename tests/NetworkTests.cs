@@ -57,11 +57,14 @@ namespace CreatureBait.Tests
 
         public void Dispose()
         {
-            if (!_process.HasExited)
+            try
             {
-                Send("quit");
-                if (!_process.WaitForExit(10000)) _process.Kill();
+                if (!_process.HasExited) Send("quit");
             }
+            catch (IOException)
+            {
+            }
+            if (!_process.WaitForExit(10000)) _process.Kill();
             _process.Dispose();
         }
     }

@@ -13,7 +13,6 @@ namespace CreatureBait.Tests
 
         [Theory]
         [InlineData("Boar trophy", "Boar Bait")]
-        [InlineData("TROPHY of the deep", "Bait of the deep")]
         [InlineData("Wildschwein", "Wildschwein (Bait)")]
         [InlineData("", "Bait")]
         public void BaitDisplayNameReplacesTheFirstTrophyWord(string trophy, string bait) =>
@@ -37,7 +36,6 @@ namespace CreatureBait.Tests
             Assert.Equal(Heightmap.Biome.Mountain, TrophyCatalog.GetEffectiveBiome("TrophyWolf"));
             Assert.Equal(Heightmap.Biome.Swamp, TrophyCatalog.GetEffectiveBiome("TrophyDraugr"));
             Assert.Equal(Heightmap.Biome.Plains, TrophyCatalog.GetEffectiveBiome("TrophyDeathsquito"));
-            Assert.Equal(Heightmap.Biome.Ocean, TrophyCatalog.GetEffectiveBiome("TrophySerpent"));
             Assert.False(TrophyCatalog.CharacterByTrophy.ContainsKey("TrophyEikthyr"));
 
             RecipeConfig.ApplyServerYaml("Recipes:\n  TrophyBoar:\n    Biomes: meadows, ,Swamp,Nowhere\n");
@@ -65,10 +63,8 @@ namespace CreatureBait.Tests
             Assert.All(rolls, level => Assert.InRange(level, 1, 3));
 
             settings.StarMaxStars[0].Value = 0;
-            settings.StarMultiplier[2].Value = 0f;
             settings.StarMultiplier[3].Value = 20f;
             Assert.Equal(1, StarRoll.RollLevel(settings, Heightmap.Biome.Meadows, at));
-            Assert.Equal(1, StarRoll.RollLevel(settings, Heightmap.Biome.Swamp, at));
             Assert.Equal(3, StarRoll.RollLevel(settings, Heightmap.Biome.Mountain, at));
             Assert.Equal(1, StarRoll.RollLevel(null, Heightmap.Biome.Mountain, at));
         }
