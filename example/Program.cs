@@ -2,7 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using BepInEx.Configuration;
 using CreatureBait;
