@@ -517,6 +517,16 @@ namespace CreatureBait
             }
         }
 
+        /// <summary>Server: a peer that leaves is dropped from the validated set.</summary>
+        [HarmonyPatch(typeof(ZNet), "Disconnect")]
+        private static class DisconnectPatch
+        {
+            private static void Postfix(ZNetPeer peer)
+            {
+                if (peer?.m_rpc != null) _validatedPeers.Remove(peer.m_rpc);
+            }
+        }
+
         [HarmonyPatch(typeof(ZNet), "Shutdown")]
         private static class ShutdownPatch
         {

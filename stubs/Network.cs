@@ -315,7 +315,8 @@ public class ZNet : MonoBehaviour
         return pkg;
     }
 
-    internal void Disconnect(ZNetPeer peer)
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Disconnect(ZNetPeer peer)
     {
         if (peer == null) return;
         peer.m_socket.Close();

@@ -21,7 +21,7 @@ namespace CreatureBait.Tests
 
             string output = Host.Child(folder, "quit");
 
-            Assert.Contains("patches: 9 applied, 0 skipped", output);
+            Assert.Contains("patches: 10 applied, 0 skipped", output);
             Assert.Contains("v0.5.5 loaded. Enable=True", output);
             Assert.Contains("unloaded.", output);
             string text = File.ReadAllText(cfg);
