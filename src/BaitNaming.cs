@@ -1,5 +1,3 @@
-using System;
-
 namespace CreatureBait
 {
     internal static class BaitNaming

@@ -1,9 +1,6 @@
 using BepInEx;
-using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
-using Jotunn.Managers;
-using Jotunn.Entities;
 
 namespace CreatureBait;
 

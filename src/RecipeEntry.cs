@@ -1,7 +1,3 @@
-using BepInEx.Configuration;
-using YamlDotNet.Serialization;
-using YamlDotNet.Serialization.NamingConventions;
-
 namespace CreatureBait;
 
 /// <summary>

@@ -1,6 +1,3 @@
-using HarmonyLib;
-using UnityEngine;
-
 namespace CreatureBait.Patches
 {
     internal static class BaitLureAttach

@@ -1,6 +1,4 @@
 using HarmonyLib;
-using System;
-using UnityEngine;
 
 namespace CreatureBait.Patches
 {
