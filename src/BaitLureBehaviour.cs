@@ -370,7 +370,7 @@ namespace CreatureBait
 
             if (string.IsNullOrEmpty(_trophyName))
             {
-                string baitPrefabName = TrophyCatalog.StripCloneSuffix(base.gameObject.name);
+                string baitPrefabName = TrophyCatalog.StripCloneSuffix(gameObject.name);
                 if (!BaitItems.TryGetTrophyForBait(baitPrefabName, out _trophyName) || string.IsNullOrEmpty(_trophyName))
                     _trophyName = baitPrefabName;
             }

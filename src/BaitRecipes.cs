@@ -22,8 +22,7 @@ internal static class BaitRecipes
         // Text after the first '@' is the station; a body with no '@' is returned whole as the
         // trophy name.
         int at = body.IndexOf('@');
-        string trophyName = at < 0 ? body : body.Substring(0, at);
-        return trophyName;
+        return at < 0 ? body : body.Substring(0, at);
     }
 
     /// <summary>

@@ -4,10 +4,7 @@ using HarmonyLib;
 
 namespace CreatureBait;
 
-/// <summary>
-/// The GUID and version must match PluginGuid and PluginVersion below.
-/// </summary>
-[BepInPlugin("jalvalix.creaturebait", "CreatureBait", "0.5.5")]
+[BepInPlugin(PluginGuid, PluginName, PluginVersion)]
 [BepInDependency("com.jotunn.jotunn", BepInDependency.DependencyFlags.HardDependency)]
 
 public sealed class CreatureBaitPlugin : BaseUnityPlugin

@@ -58,9 +58,8 @@ namespace CreatureBait
                 {
                     peer.m_rpc.Register<string>(RpcVersion, OnServerReceiveClientVersion);
                     peer.m_rpc.Register<ZPackage>(RpcAdminConfig, OnAdminConfig);
-                    // Server and client each send their own version string; a change here must
-                    // also change the comparisons below.
-                    peer.m_rpc.Invoke(RpcVersion, "0.5.5");
+                    // Server and client each send their own plugin version string.
+                    peer.m_rpc.Invoke(RpcVersion, CreatureBaitPlugin.PluginVersion);
                 }
                 else
                 {
@@ -74,7 +73,7 @@ namespace CreatureBait
                     peer.m_rpc.Register<ZPackage>(RpcConfig, OnServerConfig);
                     peer.m_rpc.Register<ZPackage>(RpcRecipes, OnServerRecipesChunk);
                     peer.m_rpc.Register<bool>(RpcAdmin, OnServerAdminStatus);
-                    peer.m_rpc.Invoke(RpcVersion, "0.5.5");
+                    peer.m_rpc.Invoke(RpcVersion, CreatureBaitPlugin.PluginVersion);
                 }
             }
         }
@@ -85,7 +84,7 @@ namespace CreatureBait
         private static void OnServerReceiveClientVersion(ZRpc rpc, string clientVersion)
         {
             // Ordinal, exact comparison: any difference, even in case, counts as a mismatch.
-            if (string.Equals(clientVersion, "0.5.5", StringComparison.Ordinal))
+            if (string.Equals(clientVersion, CreatureBaitPlugin.PluginVersion, StringComparison.Ordinal))
             {
                 // Only a matching peer is added; a mismatch is just logged here and the disconnect
                 // happens in the RPC_PeerInfo prefix.
@@ -94,7 +93,7 @@ namespace CreatureBait
                 return;
             }
             CreatureBaitPlugin.Log?.LogWarning(
-                $"[CreatureBait] Client version '{clientVersion}' != server '0.5.5'; will be disconnected at handshake.");
+                $"[CreatureBait] Client version '{clientVersion}' != server '{CreatureBaitPlugin.PluginVersion}'; will be disconnected at handshake.");
         }
 
         private static void OnClientReceiveServerVersion(ZRpc rpc, string serverVersion)
@@ -102,10 +101,10 @@ namespace CreatureBait
             _serverSentVersion = true;
             // A version packet proves the server runs the mod even when the version differs.
             ConnectedToVanillaServer = false;
-            if (!string.Equals(serverVersion, "0.5.5", StringComparison.Ordinal))
+            if (!string.Equals(serverVersion, CreatureBaitPlugin.PluginVersion, StringComparison.Ordinal))
             {
                 CreatureBaitPlugin.Log?.LogWarning(
-                    $"[CreatureBait] Server version '{serverVersion}' != client '0.5.5'; will be disconnected (incompatible version).");
+                    $"[CreatureBait] Server version '{serverVersion}' != client '{CreatureBaitPlugin.PluginVersion}'; will be disconnected (incompatible version).");
                 return;
             }
             CreatureBaitPlugin.Log?.LogInfo($"[CreatureBait] Server version {serverVersion} matches.");

@@ -15,9 +15,7 @@ namespace CreatureBait
 			{
 				return 1;
 			}
-			(float mult, int max) tuple = settings.StarSettingsFor(biome);
-			float multiplier = tuple.mult;
-			int maxLevels = tuple.max;
+			(float multiplier, int maxLevels) = settings.StarSettingsFor(biome);
 			// A zero max or a non-positive multiplier turns the roll off.
 			if (maxLevels <= 0 || multiplier <= 0f)
 			{
